@@ -10,6 +10,14 @@ namespace CameraPrompter.Tests
             return Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "settings.json");
         }
 
+        static string SettingsFile(string content)
+        {
+            string path = TempFile();
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, content);
+            return path;
+        }
+
         [Fact]
         public void MissingFileGivesDefaultsWithoutWarning()
         {
@@ -24,10 +32,9 @@ namespace CameraPrompter.Tests
         [Fact]
         public void OutOfRangeAndMissingValuesAreClamped()
         {
-            string path = TempFile();
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, "{\"Text\":\"\",\"Speed\":250,\"FontSize\":5,\"LineSpacing\":3,\"Width\":100}");
-            var settings = Settings.Load(path, out var warning);
+            var settings = Settings.Load(
+                SettingsFile("{\"Text\":\"\",\"Speed\":250,\"FontSize\":5,\"LineSpacing\":3,\"Width\":100}"),
+                out var warning);
             Assert.Null(warning);
             Assert.Equal("", settings.Text);
             Assert.Equal(new[] { 100, 20, 1.8, 460, 240, -1 }, new[] { settings.Speed, settings.FontSize,
@@ -37,9 +44,7 @@ namespace CameraPrompter.Tests
         [Fact]
         public void DamagedFileWarnsGivesDefaultsAndStays()
         {
-            string path = TempFile();
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, "{\"Speed\":");
+            string path = SettingsFile("{\"Speed\":");
             var settings = Settings.Load(path, out var warning);
             Assert.NotNull(warning);
             Assert.Equal(36, settings.Speed);
