@@ -344,12 +344,14 @@ namespace CameraPrompter
             }
             catch (Exception exception)
             {
-                ExitCode = 1;
                 if (smoke != null)
+                {
                     Fail("Не удалось сохранить настройки.\n\n" + exception);
-                else
-                    MessageBox.Show(this, "Не удалось сохранить настройки.\n\n" + exception.Message,
-                        "Суфлёр", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
+                ExitCode = 1;
+                MessageBox.Show(this, "Не удалось сохранить настройки.\n\n" + exception.Message,
+                    "Суфлёр", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
