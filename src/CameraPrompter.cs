@@ -138,6 +138,8 @@ namespace CameraPrompter
         [DataMember] public double Left = -100000;
         [DataMember] public double Top = -100000;
         public const double MinSpeed = 5, MaxSpeed = 100;
+        public const double MinFontSize = 20, MaxFontSize = 112;
+        public const double MinLineSpacing = 1.05, MaxLineSpacing = 1.8;
 
         public static Settings Load(string path, out string warning)
         {
@@ -156,8 +158,8 @@ namespace CameraPrompter
                     // reset to the default. For example, Speed 0 becomes 5 and FontSize 0 becomes
                     // 20.
                     value.Speed = Clamp(value.Speed, MinSpeed, MaxSpeed, 36);
-                    value.FontSize = Clamp(value.FontSize, 20, 112, 48);
-                    value.LineSpacing = Clamp(value.LineSpacing, 1.05, 1.8, 1.28);
+                    value.FontSize = Clamp(value.FontSize, MinFontSize, MaxFontSize, 48);
+                    value.LineSpacing = Clamp(value.LineSpacing, MinLineSpacing, MaxLineSpacing, 1.28);
                     value.Width = Clamp(value.Width, 460, 10000, 1000);
                     value.Height = Clamp(value.Height, 240, 10000, 560);
                     return value;

@@ -77,16 +77,18 @@ namespace CameraPrompter
             buttons.Children.Add(updateButton);
             AddSlider(buttons, "Скорость", Settings.MinSpeed, Settings.MaxSpeed, settings.Speed,
                 value => settings.Speed = value);
-            AddSlider(buttons, "Размер", 20, 112, settings.FontSize, value =>
-            {
-                settings.FontSize = value;
-                reader.SetScript(reader.Script, settings.FontSize, settings.LineSpacing, true);
-            });
-            AddSlider(buttons, "Интервал", 1.05, 1.8, settings.LineSpacing, value =>
-            {
-                settings.LineSpacing = value;
-                reader.SetScript(reader.Script, settings.FontSize, settings.LineSpacing, true);
-            });
+            AddSlider(buttons, "Размер", Settings.MinFontSize, Settings.MaxFontSize, settings.FontSize,
+                value =>
+                {
+                    settings.FontSize = value;
+                    reader.SetScript(reader.Script, settings.FontSize, settings.LineSpacing, true);
+                });
+            AddSlider(buttons, "Интервал", Settings.MinLineSpacing, Settings.MaxLineSpacing, settings.LineSpacing,
+                value =>
+                {
+                    settings.LineSpacing = value;
+                    reader.SetScript(reader.Script, settings.FontSize, settings.LineSpacing, true);
+                });
             ShowToggles();
             var panel = new Border
             {
