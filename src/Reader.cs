@@ -191,14 +191,14 @@ namespace CameraPrompter
         new Rect(0, 0, ActualWidth, ActualHeight));
       if (lines.Count == 0)
       {
-        var text = new FormattedText(
+        var hint = new FormattedText(
           "Нажми здесь и вставь текст",
           System.Globalization.CultureInfo.GetCultureInfo("ru-RU"),
           FlowDirection.LeftToRight, new Typeface("Segoe UI"), size,
           Theme.Muted, VisualTreeHelper.GetDpi(this).PixelsPerDip);
-        text.MaxTextWidth = Math.Max(1, ActualWidth);
-        drawing.DrawText(text, new Point(0,
-          -text.BuildGeometry(new Point()).Bounds.Top));
+        hint.MaxTextWidth = Math.Max(1, ActualWidth);
+        drawing.DrawText(hint, new Point(0,
+          -hint.BuildGeometry(new Point()).Bounds.Top));
         return;
       }
       var first = Math.Max(0, (int)((offset + firstInkTop) /
